@@ -75,6 +75,17 @@ namespace NatNetML
 
     #region User Class definitions
 
+    public class DataDescriptor
+    {
+    }
+
+    public class Marker
+    {
+        public float x;
+        public float y;
+        public float z;
+    }
+
     public class Camera : DataDescriptor
     {
         public String Name;
@@ -177,6 +188,26 @@ namespace NatNetML
         public int ChannelDataType;
         public int ChannelCount;
         public String[] ChannelNames;
+    }
+
+    public class FrameOfMocapData
+    {
+    }
+
+    public class NatNetClientML
+    {
+    }
+
+    public class NatNetPacket
+    {
+    }
+
+    public class DiscoveredServer
+    {
+    }
+
+    public class NatNetEventArgs : EventArgs
+    {
     }
 
     #endregion
@@ -518,6 +549,30 @@ internal struct sIMUData
 [UnsafeValueType]
 [NativeCppClass]
 internal struct sIMUDescription
+{
+    private int value;
+}
+
+/// <summary>
+/// These are only ever reached through a pointer from native code, so no size is stated for them.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+[NativeCppClass]
+internal struct sFrameOfMocapData
+{
+    private int value;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+[NativeCppClass]
+internal struct sPacket
+{
+    private int value;
+}
+
+[StructLayout(LayoutKind.Sequential)]
+[NativeCppClass]
+internal struct sNatNetDiscoveredServer
 {
     private int value;
 }
