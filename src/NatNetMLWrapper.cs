@@ -9,12 +9,6 @@ using System.Threading;
 
 namespace NatNetML
 {
-    using System;
-    using System.Collections;
-    using System.Runtime.InteropServices;
-    using System.Security;
-    using System.Runtime.CompilerServices;
-
     /// <summary>
     /// The numeric values are fixed at 0 and 1 because they are handed across to the native client
     /// as plain integers.
