@@ -286,15 +286,9 @@ namespace CrtImplementationDetails
             string innerText = InnerException != null ? InnerException.ToString() : string.Empty;
             string nestedText = NestedException != null ? NestedException.ToString() : string.Empty;
 
-            object[] args = new object[4];
-            args[0] = GetType();
-            args[1] = Message ?? string.Empty;
-            args[2] = innerText ?? string.Empty;
-            args[3] = nestedText ?? string.Empty;
-
             // With no inner exception, the primary block between its start and end markers is
             // simply empty, and the layout stays the same.
-            string result = string.Format(formatString, args);
+            string result = string.Format(formatString, GetType(), Message ?? string.Empty, innerText, nestedText);
             System.GC.KeepAlive(this);
             return result;
         }
@@ -306,7 +300,7 @@ namespace CrtImplementationDetails
 
             // Stored with the declared type Exception, which matches the type the serialization
             // constructor asks for when it reads the value.
-            info.AddValue("NestedException", (object)NestedException, typeof(Exception));
+            info.AddValue("NestedException", NestedException, typeof(Exception));
             System.GC.KeepAlive(this);
         }
     }
